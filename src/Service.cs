@@ -134,7 +134,7 @@ namespace WelsaLix
 
             ProcessStartInfo processStartInfo = new ProcessStartInfo()
             {
-                FileName = $"\"{serverBatchLocation}\"",
+                FileName = serverBatchLocation,
                 Arguments = $"server \"{serverYamlLocation}\""
             };
 
