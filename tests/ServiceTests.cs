@@ -62,7 +62,7 @@ namespace WelsaLix.Tests
         {
             using var install = new Install(withServer: false);
             Assert.True(install.Mono.WaitForExit(10000));
-            Assert.Matches("EntryType: 1\\n(.*\\n)*Failed to start DravaNo Server", install.Log);
+            Assert.Matches("EntryType: 1\\n(.+\\n)*Failed to start DravaNo Server", install.Log);
         }
 
         static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"));
