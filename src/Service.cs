@@ -24,6 +24,7 @@ namespace WelsaLix
         }
 
         private Process _serverProcess;
+        private Timer _timer;
         private System.ComponentModel.IContainer components;
         private EventLog eventLog;
 
@@ -62,8 +63,7 @@ namespace WelsaLix
                 throw;
             }
 
-            // The timer is kept only by its Elapsed handler, so it keeps running after OnStop and
-            // is never stopped or disposed.
+            // OnStop disposes the timer, so a stopped server is not started again.
             Timer timer = new Timer
             {
                 Interval = Interval * 1000
@@ -71,12 +71,14 @@ namespace WelsaLix
 
             timer.Elapsed += OnTimer;
             timer.Start();
+            _timer = timer;
         }
 
         protected override void OnStop()
         {
             try
             {
+                _timer.Dispose();
                 eventLog.WriteEntry("Stopping the service");
                 // kill dravano server's java process
                 CloseDravaNoServerJavaProcess();
@@ -97,14 +99,14 @@ namespace WelsaLix
                 // server before a start.
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("http://localhost:8081/admin/api/power?shutdown=true");
                 webRequest.Method = "POST";
-                webRequest.GetResponse();
+                webRequest.GetResponse().Close();
 
                 eventLog.WriteEntry("DravaNo Server Java Server Process was closed");
             }
-            catch (Exception)
+            catch (WebException e) when (e.Status == WebExceptionStatus.ConnectFailure)
             {
-                // Any failure, including a refused connection, is logged as "not running" and
-                // swallowed, so callers continue.
+                // Only a refused connection means no server is running; any other failure goes to
+                // the caller, so a start does not go on while an older server may hold the port.
                 eventLog.WriteEntry("There is no DravaNo Server running...");
             }
         }
@@ -142,6 +144,7 @@ namespace WelsaLix
             eventLog.WriteEntry(processStartInfo.FileName, EventLogEntryType.Information);
             eventLog.WriteEntry(processStartInfo.Arguments, EventLogEntryType.Information);
 
+            _serverProcess?.Dispose();
             _serverProcess = new Process
             {
                 StartInfo = processStartInfo
