@@ -64,14 +64,13 @@ namespace WelsaLix
             }
 
             // OnStop disposes the timer, so a stopped server is not started again.
-            Timer timer = new Timer
+            _timer = new Timer
             {
                 Interval = Interval * 1000
             };
 
-            timer.Elapsed += OnTimer;
-            timer.Start();
-            _timer = timer;
+            _timer.Elapsed += OnTimer;
+            _timer.Start();
         }
 
         protected override void OnStop()
