@@ -96,7 +96,7 @@ namespace WelsaLix
             {
                 // The same admin shutdown call serves both stopping and clearing out an older
                 // server before a start.
-                HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create("http://localhost:8081/admin/api/power?shutdown=true");
+                WebRequest webRequest = WebRequest.Create("http://localhost:8081/admin/api/power?shutdown=true");
                 webRequest.Method = "POST";
                 webRequest.GetResponse().Close();
 
@@ -151,7 +151,7 @@ namespace WelsaLix
 
             if (!_serverProcess.Start())
             {
-                throw new Exception($"Failed to start DravaNo Server");
+                throw new Exception("Failed to start DravaNo Server");
             }
 
             eventLog.WriteEntry($"DravaNo Server has started {_serverProcess.Id}", EventLogEntryType.Information);
